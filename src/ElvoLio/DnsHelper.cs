@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using Splat;
 
 namespace ElvoLio
 {
     class DnsHelper : Splat.IEnableLogger
     {
-        static string[] DOH_SERVER_URLS = { "https://dns.alidns.com/dns-query", "https://doh.pub/dns-query" };
+        internal static string[] DOH_SERVER_URLS = { "https://dns.alidns.com/dns-query", "https://doh.pub/dns-query" };
 
         /// <summary>
         /// Tries each DoH server in order and returns the first non-empty list of parseable

@@ -143,8 +143,7 @@ namespace Squirrel.Update
                         FlowDirection = FlowDirection.RightToLeft,
                         Width = 310,
                         Height = 35,
-                        AutoSize = true,
-                        Dock = DockStyle.Fill
+                        AutoSize = true
                     };
 
                     // Only OKCancel gets a Cancel button; every other MessageBoxButtons value

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using System.Runtime.Serialization;
 
 namespace Squirrel.blockmap;
 
@@ -29,4 +30,10 @@ internal class BlockMap
     public BlockMapVersion Version { get; set; } = BlockMapVersion.Version1;
 
     [JsonProperty("files")] public BlockMapFile[] Files { get; set; } = new BlockMapFile[0];
+}
+
+internal enum BlockMapVersion
+{
+    [EnumMember(Value = "1")] Version1,
+    [EnumMember(Value = "2")] Version2,
 }

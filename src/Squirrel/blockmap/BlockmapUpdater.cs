@@ -6,7 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Squirrel.SimpleSplat;
+using Splat;
 
 namespace Squirrel.blockmap;
 

@@ -1,14 +1,22 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Squirrel.SimpleSplat;
+using Splat;
 
 namespace Squirrel.blockmap;
 
 /// <summary>
 /// A slice of the plan, from task index Start up to End, served by one multipart response.
 /// </summary>
+internal enum ReadState
+{
+    Init,
+    Header,
+    Body,
+}
+
 internal class PartListDataTask
 {
     public int Start { get; set; }
@@ -213,6 +221,19 @@ internal class DataSplitter : Stream, IEnableLogger
 
     private int SearchHeaderListEnd(byte[] chunk, int readOffset, int count)
     {
+        // The blank line may begin in the header bytes buffered from the previous chunk.
+        if (_headerListBuffer != null)
+        {
+            int tail = System.Math.Min(DOUBLE_CRLF_BYTES.Length - 1, _headerListBuffer.Length);
+            var seam = _headerListBuffer.Skip(_headerListBuffer.Length - tail)
+                .Concat(chunk.Skip(readOffset).Take(System.Math.Min(DOUBLE_CRLF_BYTES.Length - 1, count - readOffset))).ToArray();
+            int seamIndex = IndexOf(seam, 0, seam.Length, DOUBLE_CRLF_BYTES);
+            if (seamIndex != -1)
+            {
+                return readOffset + seamIndex + DOUBLE_CRLF_BYTES.Length - tail;
+            }
+        }
+
         // Searches from readOffset with count treated as an end index.
         int doubleCrLfIndex = IndexOf(chunk, readOffset, count - readOffset, DOUBLE_CRLF_BYTES);
         if (doubleCrLfIndex != -1)

@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Linq;
-using Squirrel.SimpleSplat;
+using Splat;
 
 namespace Squirrel.blockmap;
 

@@ -10,3 +10,9 @@ internal class Operation
     public long start;
     public long end;
 }
+
+internal enum OperationKind
+{
+    COPY,
+    DOWNLOAD,
+}
