@@ -7,9 +7,6 @@ using Splat;
 
 namespace Squirrel.blockmap;
 
-/// <summary>
-/// A slice of the plan, from task index Start up to End, served by one multipart response.
-/// </summary>
 internal enum ReadState
 {
     Init,
@@ -17,6 +14,9 @@ internal enum ReadState
     Body,
 }
 
+/// <summary>
+/// A slice of the plan, from task index Start up to End, served by one multipart response.
+/// </summary>
 internal class PartListDataTask
 {
     public int Start { get; set; }
