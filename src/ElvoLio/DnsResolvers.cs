@@ -50,10 +50,7 @@ namespace ElvoLio
         {
             var query = new List<byte>();
             var id = new byte[2];
-            lock (random)
-            {
-                random.NextBytes(id);
-            }
+            random.NextBytes(id);
             query.AddRange(id);
             query.AddRange(new byte[] { 0x01, 0x00, 0, 1, 0, 0, 0, 0, 0, 0 });
             foreach (var label in host.TrimEnd('.').Split('.'))
