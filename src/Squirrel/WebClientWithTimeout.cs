@@ -36,6 +36,12 @@ namespace Squirrel
             }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            timeoutTimer?.Dispose();
+            base.Dispose(disposing);
+        }
+
         private void WebClientWithTimeout_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             dtLastCheck = DateTime.Now;
@@ -44,11 +50,13 @@ namespace Squirrel
         private void WebClientWithTimeout_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             downloadCompleted = true;
+            // The next request starts a new timer.
+            timeoutTimer?.Dispose();
         }
 
         private void TimerCallback(Object o)
         {
-            // The timer keeps ticking after completion but does nothing more.
+            // A tick that races the completion does nothing.
             if (downloadCompleted) return;
 
             // The timeout is for inactivity, not the whole transfer: each progress event restarts

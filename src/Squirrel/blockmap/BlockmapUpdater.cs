@@ -64,12 +64,18 @@ internal class BlockmapUpdater : IEnableLogger
                 continue;
             }
 
-            // The format is only logged; the data is always treated as gzip, so a non-gzip payload
-            // yields a null string for the deserializer.
+            // The format is only logged; the data is always treated as gzip, and a payload that does
+            // not decompress is skipped like a failed fetch.
             var format = DetectDataFormat(blockmapData);
             this.Log().Info("Check blockmap data format: " + format);
 
-            var blockMapData = JsonConvert.DeserializeObject<BlockMap>(ExtractGzipToString(blockmapData));
+            var blockmapJson = ExtractGzipToString(blockmapData);
+            if (blockmapJson == null)
+            {
+                continue;
+            }
+
+            var blockMapData = JsonConvert.DeserializeObject<BlockMap>(blockmapJson);
             blockmapDataList.Add(blockMapData);
         }
 
@@ -407,7 +413,7 @@ internal class BlockmapUpdater : IEnableLogger
                 return System.Text.Encoding.UTF8.GetString(decompressedStream.ToArray());
             }
         }
-        catch (InvalidDataException ex)
+        catch (Exception ex) when (ex is InvalidDataException || ex is IOException)
         {
             this.Log().Error("ZIP format is invalid: " + ex.Message);
             return null;

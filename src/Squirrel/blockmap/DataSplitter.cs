@@ -106,7 +106,7 @@ internal class DataSplitter : Stream, IEnableLogger
         {
             toRead = System.Math.Min(_remainingPartDataCount, count);
             _remainingPartDataCount -= toRead;
-            await ProcessPartDataAsync(chunk, start, toRead, cancellationToken);
+            await ProcessPartDataAsync(chunk, start, start + toRead, cancellationToken);
             start += toRead;
         }
 
@@ -120,7 +120,7 @@ internal class DataSplitter : Stream, IEnableLogger
         {
             // Headers of a part may span chunks; until the blank line is seen the bytes are
             // buffered and the chunk ends here.
-            int headerListEnd = SearchHeaderListEnd(chunk, start, count);
+            int headerListEnd = SearchHeaderListEnd(chunk, start, offset + count);
             if (headerListEnd == -1)
                 return;
             start = headerListEnd;
@@ -176,7 +176,7 @@ internal class DataSplitter : Stream, IEnableLogger
                     return;
                 }
 
-                start = SearchHeaderListEnd(chunk, start, count);
+                start = SearchHeaderListEnd(chunk, start, offset + count);
                 if (start == -1)
                 {
                     _readState = ReadState.Header;
