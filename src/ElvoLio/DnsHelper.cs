@@ -21,11 +21,11 @@ namespace ElvoLio
                 try
                 {
                     var msg = DnsResolvers.ResolverDoH(host, url, true);
-                    if (msg != null && msg.Anwser != null && msg.Anwser.Count > 0)
+                    if (msg != null && msg.Answer != null && msg.Answer.Count > 0)
                     {
                         this.Log().Info("host:{0} doh:{1} response:{2}", host, url, msg.ToString());
                         // Keeps only type 1 records, so CNAME and other answers are skipped.
-                        var anysAList = msg.Anwser.FindAll(item => item.TYPE == 1);
+                        var anysAList = msg.Answer.FindAll(item => item.TYPE == 1);
                         if (anysAList != null && anysAList.Count > 0)
                         {
                             foreach (var anys in anysAList)

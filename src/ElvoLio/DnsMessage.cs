@@ -10,7 +10,7 @@ namespace ElvoLio
     {
         public DnsMessageHeader Header { get; set; }
         public DnsMessageQuestion Question { get; set; }
-        public List<DnsMessageResourceRecord> Anwser { get; set; }
+        public List<DnsMessageResourceRecord> Answer { get; set; }
         public List<DnsMessageResourceRecord> Authority { get; set; }
         public List<DnsMessageResourceRecord> Additional { get; set; }
 
@@ -34,15 +34,15 @@ namespace ElvoLio
                 str.Append(Question.ToString());
             }
             str.Append(",");
-            str.Append("\"Anwser\":[");
-            if (Anwser != null && Anwser.Count > 0)
+            str.Append("\"Answer\":[");
+            if (Answer != null && Answer.Count > 0)
             {
                 // Commas go between items only, so a list of three records yields three objects
                 // separated by two commas.
-                for (int i = 0; i < Anwser.Count; i++)
+                for (int i = 0; i < Answer.Count; i++)
                 {
-                    str.Append(Anwser[i].ToString());
-                    if (i < Anwser.Count - 1)
+                    str.Append(Answer[i].ToString());
+                    if (i < Answer.Count - 1)
                     {
                         str.Append(",");
                     }

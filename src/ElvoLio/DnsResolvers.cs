@@ -89,7 +89,7 @@ namespace ElvoLio
                 question.QCLASS = ReadUInt16(data, ref pos);
                 msg.Question = msg.Question ?? question;
             }
-            msg.Anwser = ReadRecords(data, ref pos, header.ANCOUNT);
+            msg.Answer = ReadRecords(data, ref pos, header.ANCOUNT);
             msg.Authority = ReadRecords(data, ref pos, header.NSCOUNT);
             msg.Additional = ReadRecords(data, ref pos, header.ARCOUNT);
             return msg;
