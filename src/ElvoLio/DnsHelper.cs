@@ -25,21 +25,21 @@ namespace ElvoLio
                     {
                         this.Log().Info("host:{0} doh:{1} response:{2}", host, url, msg.ToString());
                         // Keeps only type 1 records, so CNAME and other answers are skipped.
-                        var anysAList = msg.Answer.FindAll(item => item.TYPE == 1);
-                        if (anysAList != null && anysAList.Count > 0)
+                        var typeAAnswers = msg.Answer.FindAll(item => item.TYPE == 1);
+                        if (typeAAnswers != null && typeAAnswers.Count > 0)
                         {
-                            foreach (var anys in anysAList)
+                            foreach (var answer in typeAAnswers)
                             {
-                                if (anys != null && !string.IsNullOrEmpty(anys.RDATA))
+                                if (answer != null && !string.IsNullOrEmpty(answer.RDATA))
                                 {
                                     try
                                     {
                                         // Only RDATA that parses as an IP address is kept,
                                         // dropping malformed entries without failing the whole
                                         // answer.
-                                        if (System.Net.IPAddress.TryParse(anys.RDATA, out var _))
+                                        if (System.Net.IPAddress.TryParse(answer.RDATA, out var _))
                                         {
-                                            list.Add(anys.RDATA);
+                                            list.Add(answer.RDATA);
                                         }
                                     }
                                     catch (Exception ex)
