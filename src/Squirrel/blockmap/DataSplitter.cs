@@ -33,7 +33,7 @@ internal class PartListDataTask
 /// </summary>
 internal class DataSplitter : Stream, IEnableLogger
 {
-    private static readonly byte[] DOUBLE_CRLF_BYTES = System.Text.Encoding.ASCII.GetBytes("\r\n\r\n");
+    private static readonly byte[] DOUBLE_CRLF_BYTES = System.Text.Encoding.ASCII.GetBytes(DOUBLE_CRLF);
 
     private readonly Stream _outputStream;
     private readonly PartListDataTask _options;
